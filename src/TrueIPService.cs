@@ -139,7 +139,7 @@ namespace TrueIPsvc
                 WebClient wc = new WebClient();
                 wc.Headers.Add(string.Format("User-agent: LantaVia Software - TrueIP Service - {0}", typeof(TrueIPService).Assembly.GetName().Version));
 
-                string URL = "https://trueip.lantavia-software.example/post_ip.php";
+                string URL = tipSettings.TrueIPOnlineURL;
                 NameValueCollection VarCollection = new NameValueCollection();
                 VarCollection.Add("token", tipSettings.TrueIPOnlineToken);
                 VarCollection.Add("hostname", domain);
@@ -254,13 +254,13 @@ namespace TrueIPsvc
                 if (tipSettings.EmailRequireSSL)
                     smtp.EnableSsl = true;
 
-                smtp.Port = tipSettings.EmailPort;
-
-                if (smtp.Port == 0)
+                if (tipSettings.EmailPort == 0)
                 {
                     LogEvent("SMTP port was set to zero which is invalid. Defaulting to 587.");
                     smtp.Port = 587;
                 }
+                else
+                    smtp.Port = tipSettings.EmailPort;
 
                 if (tipSettings.EmailRequireAuthentication)
                     smtp.Credentials = new NetworkCredential(tipSettings.EmailUsername, tipSettings.EmailPassword);

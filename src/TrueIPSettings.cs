@@ -49,6 +49,7 @@ namespace TrueIPsvc
         public string TrueIPOnlineToken;
         public bool OverrideHostname;
         public string TrueIPOnlineHostname;
+        public string TrueIPOnlineURL = "https://trueip.lantavia-software.example/post_ip.php";
 
         // ftp upload
         public bool FTPUpload;
