@@ -147,6 +147,7 @@ namespace TrueIPsvc
 
                 // Sent as a form-encoded POST. An error status throws and is handled by the catch.
                 wc.UploadValues(URL, VarCollection);
+                wc.Dispose();
 
                 LogEvent("Posted new IP address to TrueIP Online");
             }
@@ -180,7 +181,7 @@ namespace TrueIPsvc
 
                         client.UploadValuesCompleted += Wc_UploadValuesCompleted;
                         // The transfer completes asynchronously, so exceptions raised during it
-                        // never reach the catch below.
+                        // never reach the catch below; the completion handler logs them.
                         client.UploadValuesAsync(new Uri(tipSettings.PostCustomURL), VarCollection);
 
                         VarCollection.Clear();
@@ -222,12 +223,18 @@ namespace TrueIPsvc
 
         private void Wc_UploadValuesCompleted(object sender, UploadValuesCompletedEventArgs e)
         {
-            LogEvent("Updated IP was posted via POST to the custom URL.");
+            if (e.Error != null)
+                LogEvent("There was an error trying to post your URL using the Custom Post process.", e.Error);
+            else
+                LogEvent("Updated IP was posted via POST to the custom URL.");
         }
 
         private void Wc_DownloadStringCompleted(object sender, DownloadStringCompletedEventArgs e)
         {
-            LogEvent("Updated IP was posted via GET to the custom URL.");
+            if (e.Error != null)
+                LogEvent("There was an error trying to post your URL using the Custom Post process.", e.Error);
+            else
+                LogEvent("Updated IP was posted via GET to the custom URL.");
         }
 
         /// <summary>
@@ -266,6 +273,8 @@ namespace TrueIPsvc
                     smtp.Credentials = new NetworkCredential(tipSettings.EmailUsername, tipSettings.EmailPassword);
 
                 smtp.Send(mail);
+                mail.Dispose();
+                smtp.Dispose();
 
                 LogEvent("Sent a notification email to " + tipSettings.EmailSendToAddress + " successfully.");
             }
@@ -299,6 +308,7 @@ namespace TrueIPsvc
 
                 var response = (FtpWebResponse)request.GetResponse();
                 LogEvent(string.Format("FTP file upload complete, status: {0}", response.StatusDescription));
+                response.Close();
             }
             catch (Exception ex)
             {
@@ -319,10 +329,13 @@ namespace TrueIPsvc
         {
             eventLog.WriteEntry("TrueIP shutting down");
 
+            // A check in progress finishes first, so the address it finds is saved too.
+            shutdown = true;
+            while (MainThread.IsBusy)
+                System.Threading.Thread.Sleep(100);
+
             tipSettings.PreviousIP = previous_ip;
             SaveSettings(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TrueIPsvc.settings"));
-
-            shutdown = true;
         }
 
         /// <summary>
@@ -340,10 +353,8 @@ namespace TrueIPsvc
                 if (File.Exists(sFile))
                 {
                     XmlSerializer xmls = new XmlSerializer(tipSettings.GetType());
-                    StreamReader tr = new StreamReader(sFile);
-                    tipSettings = (TrueIPSettings)xmls.Deserialize(tr);
-                    tr.Close();
-                    tr.Dispose();
+                    using (StreamReader tr = new StreamReader(sFile))
+                        tipSettings = (TrueIPSettings)xmls.Deserialize(tr);
                 }
                 else
                     SaveSettings(sFile);

@@ -83,9 +83,6 @@ namespace TrueIPsvc.Tests
             }
             Thread.Sleep(extra);
             service.CallOnStop();
-
-            // the worker sees the stop within a second; its last check must not land in the next test
-            Thread.Sleep(1500);
             return Logged(before);
         }
 
@@ -106,7 +103,6 @@ namespace TrueIPsvc.Tests
             typeof(TrueIPService).GetField("startup", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(service, false);
             var written = Load();
             service.CallOnStop();
-            Thread.Sleep(1500);
 
             Assert.Equal("http://myip.dnsomatic.com", written.CheckURL);
             Assert.Equal(300000, written.CheckInterval);
@@ -263,6 +259,22 @@ namespace TrueIPsvc.Tests
             Assert.Contains("Updated IP was posted via GET to the custom URL.", logged);
             Assert.Equal(new[] { "GET\t/custom-get\tip=" + NewIP + "&was=" + OldIP + "&note=" + Uri.EscapeDataString(Host) + "%20now&\t" },
                 Requests("/custom-get"));
+        }
+
+        [Fact]
+        public void CustomPostAndGetLogAFailedRequest()
+        {
+            foreach (var method in new[] { "POST", "GET" })
+            {
+                var settings = Custom("/custom-down", method);
+                settings.PostCustomURL = "http://127.0.0.1:1/custom-down";
+                Save(settings);
+
+                var logged = Run("There was an error trying to post your URL");
+
+                Assert.Contains("There was an error trying to post your URL using the Custom Post process.", logged);
+                Assert.DoesNotContain(logged, m => m.StartsWith("Updated IP was posted"));
+            }
         }
 
         [Fact]
