@@ -132,9 +132,9 @@ namespace TrueIPsvc
         {
             try
             {
-                var domain = Dns.GetHostName();
+                var hostname = Dns.GetHostName();
                 if (tipSettings.OverrideHostname)
-                    domain = tipSettings.TrueIPOnlineHostname;
+                    hostname = tipSettings.TrueIPOnlineHostname;
 
                 WebClient wc = new WebClient();
                 wc.Headers.Add(string.Format("User-agent: LantaVia Software - TrueIP Service - {0}", typeof(TrueIPService).Assembly.GetName().Version));
@@ -142,7 +142,7 @@ namespace TrueIPsvc
                 string URL = tipSettings.TrueIPOnlineURL;
                 NameValueCollection VarCollection = new NameValueCollection();
                 VarCollection.Add("token", tipSettings.TrueIPOnlineToken);
-                VarCollection.Add("hostname", domain);
+                VarCollection.Add("hostname", hostname);
                 VarCollection.Add("ipaddress", newip);
 
                 // Sent as a form-encoded POST. An error status throws and is handled by the catch.
@@ -441,11 +441,11 @@ namespace TrueIPsvc
         /// </summary>
         private string ReplaceVariables(string input, string newip, string oldip)
         {
-            var domain = Dns.GetHostName();
+            var hostname = Dns.GetHostName();
             string internalips = GetInternalIPList();
 
             return input
-                .Replace("%host", domain)
+                .Replace("%host", hostname)
                 .Replace("%ip", newip)
                 .Replace("%oldip", oldip)
                 .Replace("%internal", internalips);
