@@ -55,15 +55,15 @@ namespace TrueIPsvc
         /// </summary>
         private void MainThread_DoWork(object sender, System.ComponentModel.DoWorkEventArgs e)
         {
-            int inner = 0;
+            int elapsed = 0;
             while (!shutdown)
             {
                 System.Threading.Thread.Sleep(1000);
-                inner = inner + 1000;
+                elapsed = elapsed + 1000;
 
-                if (inner >= tipSettings.CheckInterval || startup)
+                if (elapsed >= tipSettings.CheckInterval || startup)
                 {
-                    inner = 0;
+                    elapsed = 0;
                     PerformChecks();
                 }
 
