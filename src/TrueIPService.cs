@@ -139,14 +139,13 @@ namespace TrueIPsvc
                 WebClient wc = new WebClient();
                 wc.Headers.Add(string.Format("User-agent: LantaVia Software - TrueIP Service - {0}", typeof(TrueIPService).Assembly.GetName().Version));
 
-                string URL = tipSettings.TrueIPOnlineURL;
                 NameValueCollection VarCollection = new NameValueCollection();
                 VarCollection.Add("token", tipSettings.TrueIPOnlineToken);
                 VarCollection.Add("hostname", hostname);
                 VarCollection.Add("ipaddress", newip);
 
                 // Sent as a form-encoded POST. An error status throws and is handled by the catch.
-                wc.UploadValues(URL, VarCollection);
+                wc.UploadValues(tipSettings.TrueIPOnlineURL, VarCollection);
                 wc.Dispose();
 
                 LogEvent("Posted new IP address to TrueIP Online");
